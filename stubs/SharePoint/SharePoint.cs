@@ -11,6 +11,7 @@ namespace Microsoft.SharePoint
     {
         private readonly string url;
         private readonly XElement site;
+        private readonly string siteUrl;
 
         // The site collection whose URL begins url; null where there is none.
         public SPSite(string url)
@@ -19,11 +20,12 @@ namespace Microsoft.SharePoint
             site = XDocument.Load(Environment.GetEnvironmentVariable("SHAREPOINT_CONTENT")).Root.Elements("Site")
                 .Where(s => Begins((string)s.Attribute("Url"), url))
                 .OrderByDescending(s => ((string)s.Attribute("Url")).Length).FirstOrDefault();
+            siteUrl = ((string)site?.Attribute("Url"))?.TrimEnd('/');
         }
 
         public override string ToString()
         {
-            return "SPSite Url=" + (string)site?.Attribute("Url");
+            return "SPSite Url=" + siteUrl;
         }
 
         // The deepest web whose URL begins the URL given to the constructor.
@@ -36,8 +38,8 @@ namespace Microsoft.SharePoint
         public SPWeb OpenWeb(string relativeUrl)
         {
             string full = site == null ? "" : relativeUrl.StartsWith("/")
-                ? new Uri((string)site.Attribute("Url")).GetLeftPart(UriPartial.Authority) + relativeUrl
-                : (string)site.Attribute("Url") + "/" + relativeUrl;
+                ? new Uri(siteUrl).GetLeftPart(UriPartial.Authority) + relativeUrl
+                : siteUrl + "/" + relativeUrl;
             return new SPWeb(Webs().FirstOrDefault(w => WebUrl(w) == full.TrimEnd('/')));
         }
 
@@ -53,7 +55,7 @@ namespace Microsoft.SharePoint
         private string WebUrl(XElement web)
         {
             string relative = (string)web.Attribute("Url");
-            return ((string)site.Attribute("Url")).TrimEnd('/') + (relative == "" ? "" : "/" + relative);
+            return siteUrl + (relative == "" ? "" : "/" + relative);
         }
 
         private static bool Begins(string prefix, string url)
@@ -94,11 +96,8 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                XElement list = web?.Elements("List").FirstOrDefault(l => (string)l.Attribute("Title") == title);
-                if (list == null)
-                {
-                    throw new ArgumentException("List '" + title + "' does not exist at this web.");
-                }
+                XElement list = web?.Elements("List").FirstOrDefault(l => (string)l.Attribute("Title") == title)
+                    ?? throw new ArgumentException("List '" + title + "' does not exist at this web.");
                 return new SPList(list);
             }
         }
