@@ -412,7 +412,7 @@ namespace JalmeVo
                                 GroupCollection groups = m.Groups;
                                 string matchedval = groups[1].ToString();
                                 string defaultval = groups[2].ToString();
-                                defaultval = defaultval.Replace("=", "");
+                                defaultval = defaultval == "" ? "" : defaultval.Substring(1);
                                 try
                                 {
                                     searchval = searchval.Replace("{{$" + matchedval + "$}}", coll[matchedval]);
@@ -444,19 +444,26 @@ namespace JalmeVo
 
         public static bool CheckSPSite(string siteName)
         {
-            using (SPSite oMainSite = new SPSite(siteName))
+            try
             {
-                using (SPWeb oWeb = oMainSite.OpenWeb())
+                using (SPSite oMainSite = new SPSite(siteName))
                 {
-                    if (!oWeb.Exists)
+                    using (SPWeb oWeb = oMainSite.OpenWeb())
                     {
-                        return false;
-                    }
-                    else
-                    {
-                        return true;
+                        if (!oWeb.Exists)
+                        {
+                            return false;
+                        }
+                        else
+                        {
+                            return true;
+                        }
                     }
                 }
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                return false;
             }
         }
         

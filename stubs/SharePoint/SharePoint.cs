@@ -2,6 +2,7 @@
 // Its content is the XML file named by the environment variable SHAREPOINT_CONTENT (see README.md).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -13,14 +14,15 @@ namespace Microsoft.SharePoint
         private readonly XElement site;
         private readonly string siteUrl;
 
-        // The site collection whose URL begins url; null where there is none.
+        // The site collection whose URL begins url; like SharePoint, throws where there is none.
         public SPSite(string url)
         {
             this.url = url;
             site = XDocument.Load(Environment.GetEnvironmentVariable("SHAREPOINT_CONTENT")).Root.Elements("Site")
                 .Where(s => Begins((string)s.Attribute("Url"), url))
-                .OrderByDescending(s => ((string)s.Attribute("Url")).Length).FirstOrDefault();
-            siteUrl = ((string)site?.Attribute("Url"))?.TrimEnd('/');
+                .OrderByDescending(s => ((string)s.Attribute("Url")).Length).FirstOrDefault()
+                ?? throw new FileNotFoundException("No site collection was found at " + url + ".");
+            siteUrl = ((string)site.Attribute("Url")).TrimEnd('/');
         }
 
         public override string ToString()
@@ -37,7 +39,7 @@ namespace Microsoft.SharePoint
         // A URL that begins with "/" is server-relative, any other relative to the site collection.
         public SPWeb OpenWeb(string relativeUrl)
         {
-            string full = site == null ? "" : relativeUrl.StartsWith("/")
+            string full = relativeUrl.StartsWith("/")
                 ? new Uri(siteUrl).GetLeftPart(UriPartial.Authority) + relativeUrl
                 : siteUrl + "/" + relativeUrl;
             return new SPWeb(Webs().FirstOrDefault(w => WebUrl(w) == full.TrimEnd('/')));
@@ -49,7 +51,7 @@ namespace Microsoft.SharePoint
 
         private IEnumerable<XElement> Webs()
         {
-            return site == null ? Enumerable.Empty<XElement>() : site.Elements("Web");
+            return site.Elements("Web");
         }
 
         private string WebUrl(XElement web)
